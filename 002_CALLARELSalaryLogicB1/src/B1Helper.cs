@@ -358,9 +358,9 @@ namespace CALLAREL.SalaryLogicB1
 
             SAPbobsCOM.Recordset lRecordSet = (SAPbobsCOM.Recordset)SwissAddonFramework.B1Connector.GetB1Connector().Company.GetBusinessObject(SAPbobsCOM.BoObjectTypes.BoRecordset);
             lRecordSet.DoQuery("SELECT * from OHEM");
-            // The set difference is only computed when the record count differs from the synced
-            // count. If both are equal but hold different ids, the table comes back empty.
-            if (lRecordSet.RecordCount != SynchedB1Employees.Count)
+            // The set difference is computed whenever B1 has employees: equal counts can still
+            // hold different ids.
+            if (lRecordSet.RecordCount > 0)
             {
                 lDataColumn = new DataColumn(_EmployeeNumber, typeof(System.String));
                 lDataTable.Columns.Add(lDataColumn);

@@ -1,0 +1,59 @@
+-- Stand-in for SAP Business One: the tables of the B1 company database that the stand-in
+-- (stubs/B1) and the add-on read and write. Empty dates are NULL.
+CREATE TABLE dbo.CINF (
+  Version INT NOT NULL
+)
+CREATE TABLE dbo.OHEM (
+  empID INT NOT NULL PRIMARY KEY,
+  firstName NVARCHAR(50) NOT NULL,
+  lastName NVARCHAR(50) NOT NULL,
+  homeStreet NVARCHAR(100) NOT NULL,
+  homeBlock NVARCHAR(100) NOT NULL,
+  homeZip NVARCHAR(20) NOT NULL,
+  homeCity NVARCHAR(100) NOT NULL,
+  homeTel NVARCHAR(20) NOT NULL,
+  mobile NVARCHAR(20) NOT NULL,
+  email NVARCHAR(100) NOT NULL,
+  birthDate DATETIME NULL,
+  sex NVARCHAR(1) NOT NULL,
+  startDate DATETIME NULL,
+  termDate DATETIME NULL
+)
+CREATE TABLE dbo.OACT (
+  AcctCode NVARCHAR(15) NOT NULL PRIMARY KEY,
+  AcctName NVARCHAR(100) NOT NULL,
+  Postable NVARCHAR(1) NOT NULL
+)
+CREATE TABLE dbo.OOCR (
+  OcrCode NVARCHAR(8) NOT NULL PRIMARY KEY,
+  OcrName NVARCHAR(30) NOT NULL,
+  DimCode INT NOT NULL
+)
+CREATE TABLE dbo.OFPR (
+  AbsEntry INT NOT NULL PRIMARY KEY,
+  Code NVARCHAR(20) NOT NULL,
+  F_RefDate DATETIME NOT NULL,
+  T_RefDate DATETIME NOT NULL
+)
+CREATE TABLE dbo.OJDT (
+  TransId INT NOT NULL PRIMARY KEY,
+  RefDate DATETIME NOT NULL,
+  DueDate DATETIME NOT NULL,
+  TaxDate DATETIME NOT NULL,
+  Memo NVARCHAR(50) NOT NULL
+)
+CREATE TABLE dbo.JDT1 (
+  TransId INT NOT NULL REFERENCES dbo.OJDT (TransId),
+  Line_ID INT NOT NULL,
+  Account NVARCHAR(15) NOT NULL,
+  Debit DECIMAL(19,6) NOT NULL,
+  Credit DECIMAL(19,6) NOT NULL,
+  LineMemo NVARCHAR(50) NOT NULL,
+  ProfitCode NVARCHAR(8) NOT NULL,
+  OcrCode2 NVARCHAR(8) NOT NULL,
+  OcrCode3 NVARCHAR(8) NOT NULL,
+  OcrCode4 NVARCHAR(8) NOT NULL,
+  ContraAct NVARCHAR(15) NOT NULL,
+  PRIMARY KEY (TransId, Line_ID)
+)
+GO
