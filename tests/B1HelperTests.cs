@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Windows.Forms;
 
 using CALLAREL.Constants;
 using CALLAREL.Data.Mandate;
@@ -101,6 +103,26 @@ namespace CALLAREL.Tests
         private static string[] Column(string pSql, params object[] pValues)
         {
             return Db.Query(pSql, pValues).Rows.Cast<DataRow>().Select(r => string.Join("/", r.ItemArray.Select(v => v is decimal ? ((decimal)v).ToString("0.00") : v.ToString()))).ToArray();
+        }
+
+        // Runs a job and closes each message box that it opens; the captions of the boxes.
+        private static string[] MessageBoxes(Action pJob)
+        {
+            List<string> lCaptions = new List<string>();
+            using (Timer lTimer = new Timer { Interval = 100 })
+            {
+                lTimer.Tick += (s, e) =>
+                {
+                    foreach (Form lForm in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        lCaptions.Add(lForm.Text);
+                        lForm.Close();
+                    }
+                };
+                lTimer.Start();
+                pJob();
+            }
+            return lCaptions.ToArray();
         }
 
         [Fact]
@@ -228,6 +250,22 @@ namespace CALLAREL.Tests
             Assert.Equal(new[] { "1/8001/044 111 11 11", "2/6003/079 333 33 33", "3/3000/" }, Column("SELECT empID, homeZip, homeTel FROM SBOCompany.dbo.OHEM ORDER BY empID"));
             Assert.Equal("079 333 33 33", lDataset.Employees.FindByEmployeeIDPeriod(2, mWorkingPeriod).Phone);
             Assert.Equal("\n00002, postal code changed in B1", lIdModified);
+        }
+
+        [Fact]
+        public void SyncCallarelEmployeeWarnsAndStopsWhenB1RefusesTheUpdate()
+        {
+            SetMandate("0001");
+            Db.Query("UPDATE " + Db.Mandate + ".Salary.Employees SET LastName = '' WHERE EmployeeID = 1");
+            SalaryDataset lDataset = Dataset();
+            lDataset.FillEmployees();
+            string lIdModified = null;
+            DataTable lNew = null;
+
+            // Payroll wins for Anna, and B1 refuses an employee without last name.
+            Assert.Equal(new[] { "CALLAREL" }, MessageBoxes(() => lNew = B1Helper.SyncCallarelEmployee(lDataset.Employees, "00001", ref lIdModified)));
+            Assert.Empty(lNew.Columns);
+            Assert.Equal(new[] { "1/Muster/8002" }, Column("SELECT empID, lastName, homeZip FROM SBOCompany.dbo.OHEM WHERE empID = @p0", 1));
         }
 
         [Fact]

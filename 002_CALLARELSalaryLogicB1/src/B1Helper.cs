@@ -665,7 +665,7 @@ namespace CALLAREL.SalaryLogicB1
                     lFailedDeletionList.Add(lCodeListRow.CodeId);
 
                     // mark cost centre
-                    if (lCodeListRow.Description.Substring(0, 3) != "(X)")
+                    if (!(lCodeListRow.Description.StartsWith("(X)")))
                     {
                         lCodeListRow.Description = "(X)" + lCodeListRow.Description;
                     }
@@ -1220,12 +1220,12 @@ namespace CALLAREL.SalaryLogicB1
                                 if (lEmployeesInfoBO.TerminationDate.Year < 1900 || lEmployeesInfoBO.TerminationDate != lEmployeesRow.RetireDate)
                                 {
                                     lEmployeesInfoBO.TerminationDate = lEmployeesRow.RetireDate;
-                                }
 
-                                if (!(lSyncronizeEmployee))
-                                {
-                                    pIdModified += "\n" + lEmployeesRow.EmployeeNumber.Trim() + ", ";
-                                    pIdModified += Globals.Translator.TranslateMessage("CALLAREL.SalaryLogicB1.B1Helper", "B1RetireDateModified", Globals.Mandate.Language);
+                                    if (!(lSyncronizeEmployee))
+                                    {
+                                        pIdModified += "\n" + lEmployeesRow.EmployeeNumber.Trim() + ", ";
+                                        pIdModified += Globals.Translator.TranslateMessage("CALLAREL.SalaryLogicB1.B1Helper", "B1RetireDateModified", Globals.Mandate.Language);
+                                    }
                                 }
                             }
                         }
@@ -1250,7 +1250,16 @@ namespace CALLAREL.SalaryLogicB1
                         #endregion
 
                         // All B1-side changes for the pair are written in this single Update call.
-                        lEmployeesInfoBO.Update();
+                        if (lEmployeesInfoBO.Update() != 0)
+                        {
+                            int lErrCode = 0;
+                            string lErrMsg = "";
+                            SwissAddonFramework.B1Connector.GetB1Connector().Company.GetLastError(out lErrCode, out lErrMsg);
+                            lErrMsg = CALLAREL.Library.Globals.Translator.TranslateMessage("UpperGeneral", "B1ReturnError", Globals.Mandate.Language) + lErrMsg;
+                            lErrMsg += "\n" + lErrCode;
+                            CALLARELMessageBox.Show(lErrMsg, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            return new DataTable();
+                        }
                     }
 
                     // The partner row of the pair is skipped, so each pair is handled once.
