@@ -35,8 +35,8 @@ dotnet $SQLSERVER --pg "$PG" --port $TDSPORT > "$PGDATA/server.log" 2>&1 &
 SERVER=$!
 until grep -q listening "$PGDATA/server.log"; do kill -0 $SERVER || exit 1; sleep 0.2; done
 
-for db in CALLARELSystem:001_CALLARELDataSalary/sql/System.sql CALLAREL0001:001_CALLARELDataSalary/sql/Salary.sql \
-          CALLARELDemo:001_CALLARELDataSalary/sql/Salary.sql SBOCompany:stubs/B1/Company.sql; do
+for db in CALLARELSystem:CALLAREL.Data.Salary/sql/System.sql CALLAREL0001:CALLAREL.Data.Salary/sql/Salary.sql \
+          CALLARELDemo:CALLAREL.Data.Salary/sql/Salary.sql SBOCompany:stubs/B1/Company.sql; do
   sqlcmd -d master -Q "CREATE DATABASE ${db%%:*}" && sqlcmd -d ${db%%:*} -i ${db#*:} || exit 1
 done
 
