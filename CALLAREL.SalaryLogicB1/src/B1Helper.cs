@@ -333,10 +333,10 @@ namespace CALLAREL.SalaryLogicB1
             // running B1 client session.
             int lCurrentPeriod = SwissAddonFramework.B1Connector.GetB1Connector().Application.Company.CurrentPeriod;
 
-            SAPbobsCOM.CompanyService companyServiceService = SwissAddonFramework.B1Connector.GetB1Connector().Company.GetCompanyService();
-            SAPbobsCOM.FinancePeriodParams lFinancePeriodParams = (SAPbobsCOM.FinancePeriodParams)companyServiceService.GetDataInterface(SAPbobsCOM.CompanyServiceDataInterfaces.csdiFinancePeriodParams);
+            SAPbobsCOM.CompanyService lCompanyService = SwissAddonFramework.B1Connector.GetB1Connector().Company.GetCompanyService();
+            SAPbobsCOM.FinancePeriodParams lFinancePeriodParams = (SAPbobsCOM.FinancePeriodParams)lCompanyService.GetDataInterface(SAPbobsCOM.CompanyServiceDataInterfaces.csdiFinancePeriodParams);
             lFinancePeriodParams.AbsoluteEntry = lCurrentPeriod;
-            return companyServiceService.GetFinancePeriod(lFinancePeriodParams);
+            return lCompanyService.GetFinancePeriod(lFinancePeriodParams);
 
         }
 
@@ -1419,8 +1419,6 @@ namespace CALLAREL.SalaryLogicB1
 
             DataView lCostCentreView = new DataView(B1Helper.GetB1CostCentres());
             lCostCentreView.Sort = _PrcCode;
-
-            SAPbobsCOM.AdminInfo lAdminInfoBO = (SAPbobsCOM.AdminInfo)SwissAddonFramework.B1Connector.GetB1Connector().Company.GetCompanyService().GetAdminInfo();
 
             SAPbobsCOM.JournalEntries lJournalEntriesBO = (SAPbobsCOM.JournalEntries)SwissAddonFramework.B1Connector.GetB1Connector().Company.GetBusinessObject(SAPbobsCOM.BoObjectTypes.oJournalEntries);
             // Due, reference and tax date are all the booking date.

@@ -31,12 +31,6 @@ namespace SAPbobsCOM
             return new CompanyInfo { Version = lRows.Count == 0 ? 0 : Convert.ToInt32(lRows[0]["Version"]) };
         }
 
-        /// <summary>The administration settings.</summary>
-        public AdminInfo GetAdminInfo()
-        {
-            return new AdminInfo();
-        }
-
         /// <summary>A new, empty parameter object of the given kind.</summary>
         public object GetDataInterface(CompanyServiceDataInterfaces pInterface)
         {
@@ -61,11 +55,6 @@ namespace SAPbobsCOM
     {
         /// <summary>B1 version number (CINF.Version).</summary>
         public int Version { get; set; }
-    }
-
-    /// <summary>Administration settings; the add-on only fetches them.</summary>
-    public class AdminInfo
-    {
     }
 
     /// <summary>Which finance period GetFinancePeriod returns.</summary>

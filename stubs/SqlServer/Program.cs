@@ -121,13 +121,13 @@ public sealed class Session : IDisposable
         if (lReader.FieldCount == 0) return new Result { Cmd = pCmd, Count = lReader.RecordsAffected };
         // Buffered: a decimal column's scale, sent before the rows, is its typmod's or the data's.
         int n = lReader.FieldCount;
-        Result lR = new Result { Names = new string[n], Types = new Type[n], Scales = new int[n], Rows = new List<object[]>() };
+        Result lResult = new Result { Names = new string[n], Types = new Type[n], Scales = new int[n], Rows = new List<object[]>() };
         for (int i = 0; i < n; i++)
         {
-            lR.Names[i] = lReader.GetName(i);
-            lR.Types[i] = lReader.GetFieldType(i);
+            lResult.Names[i] = lReader.GetName(i);
+            lResult.Types[i] = lReader.GetFieldType(i);
             Match lMod = Regex.Match(lReader.GetDataTypeName(i), @"^numeric\(\d+,(\d+)\)");
-            if (lMod.Success) lR.Scales[i] = int.Parse(lMod.Groups[1].Value);
+            if (lMod.Success) lResult.Scales[i] = int.Parse(lMod.Groups[1].Value);
         }
         while (lReader.Read())
         {
@@ -135,12 +135,12 @@ public sealed class Session : IDisposable
             lReader.GetValues(lRow);
             for (int i = 0; i < n; i++)
             {
-                if (lRow[i] is decimal d) lR.Scales[i] = Math.Max(lR.Scales[i], (decimal.GetBits(d)[3] >> 16) & 0xFF);
+                if (lRow[i] is decimal d) lResult.Scales[i] = Math.Max(lResult.Scales[i], (decimal.GetBits(d)[3] >> 16) & 0xFF);
             }
-            lR.Rows.Add(lRow);
+            lResult.Rows.Add(lRow);
         }
-        lR.Count = lR.Rows.Count;
-        return lR;
+        lResult.Count = lResult.Rows.Count;
+        return lResult;
     }
 
     /// <summary>Closes the PostgreSQL connection.</summary>
@@ -194,16 +194,16 @@ public static class Program
         lText = "USE [" + lArgs.GetValueOrDefault("-d", "master").Replace("]", "]]") + "]\nGO\n" + lText;
         foreach (string lBatch in Regex.Split(lText, @"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
         {
-            foreach (Result lR in lBatch.Trim().Length == 0 ? new List<Result>() : lSession.Execute(lBatch, null))
+            foreach (Result lResult in lBatch.Trim().Length == 0 ? new List<Result>() : lSession.Execute(lBatch, null))
             {
-                if (lR.Error != null)
+                if (lResult.Error != null)
                 {
-                    Console.Error.WriteLine("Msg " + lR.Number + ": " + lR.Error);
+                    Console.Error.WriteLine("Msg " + lResult.Number + ": " + lResult.Error);
                     return 1;
                 }
-                if (lR.Names != null) Console.WriteLine(string.Join("\t", lR.Names));
-                foreach (object[] lRow in lR.Rows ?? new List<object[]>()) Console.WriteLine(string.Join("\t", lRow));
-                if (lR.Cmd != 0 || lR.Names != null) Console.WriteLine("(" + lR.Count + " rows affected)");
+                if (lResult.Names != null) Console.WriteLine(string.Join("\t", lResult.Names));
+                foreach (object[] lRow in lResult.Rows ?? new List<object[]>()) Console.WriteLine(string.Join("\t", lRow));
+                if (lResult.Cmd != 0 || lResult.Names != null) Console.WriteLine("(" + lResult.Count + " rows affected)");
             }
         }
         return 0;

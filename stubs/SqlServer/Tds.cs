@@ -17,11 +17,11 @@ public sealed class TdsClient
     private static readonly DateTime _Base = new DateTime(1900, 1, 1);
     private readonly Stream mStream;
     private readonly string mPg;
-    private readonly MemoryStream mBuf = new MemoryStream();
-    private readonly BinaryWriter mW;
+    private readonly MemoryStream mBuffer = new MemoryStream();
+    private readonly BinaryWriter mWriter;
     private Session mSession;
     private long mLastDone = -1;
-    private byte[] mIn;
+    private byte[] mMessage;
     private int mPos;
 
     /// <summary>Serves <paramref name="pStream"/> with PostgreSQL at <paramref name="pPg"/>.</summary>
@@ -29,7 +29,7 @@ public sealed class TdsClient
     {
         mStream = pStream;
         mPg = pPg;
-        mW = new BinaryWriter(mBuf);
+        mWriter = new BinaryWriter(mBuffer);
     }
 
     /// <summary>Answers messages until the client goes away.</summary>
@@ -49,17 +49,17 @@ public sealed class TdsClient
                     lStatus |= lHead[1];
                     lMsg.Write(ReadFully(((lHead[2] << 8) | lHead[3]) - 8));
                 }
-                mIn = lMsg.ToArray();
+                mMessage = lMsg.ToArray();
                 mPos = 0;
                 if ((lStatus & 0x18) != 0) mSession?.Reset();
                 switch (lType)
                 {
                     case 18:
                         // PRELOGIN: VERSION, ENCRYPTION NOT_SUP (else TLS starts), INSTOPT, THREADID, MARS.
-                        mW.Write(new byte[] { 0, 0, 26, 0, 6, 1, 0, 32, 0, 1, 2, 0, 33, 0, 1, 3, 0, 34, 0, 0, 4, 0, 34, 0, 1, 0xFF, 16, 0, 7, 0xD0, 0, 0, 2, 0, 0 });
+                        mWriter.Write(new byte[] { 0, 0, 26, 0, 6, 1, 0, 32, 0, 1, 2, 0, 33, 0, 1, 3, 0, 34, 0, 0, 4, 0, 34, 0, 1, 0xFF, 16, 0, 7, 0xD0, 0, 0, 2, 0, 0 });
                         break;
                     case 16: Login(); break;
-                    case 1: Answer(mSession.Execute(Encoding.Unicode.GetString(mIn, Int(0), mIn.Length - Int(0)), null), 0xFD); break;
+                    case 1: Answer(mSession.Execute(Encoding.Unicode.GetString(mMessage, Int(0), mMessage.Length - Int(0)), null), 0xFD); break;
                     case 3: Rpc(); break;
                     case 6: Done(0xFD, 0x20, 0, 0); break;
                     default: Fail(0xFD, 50000, "Request type " + lType + " is not supported."); break;
@@ -88,9 +88,9 @@ public sealed class TdsClient
     // Packets of at most 4096 bytes, which every client accepts.
     private void Send()
     {
-        mW.Flush();
-        byte[] lData = mBuf.ToArray();
-        mBuf.SetLength(0);
+        mWriter.Flush();
+        byte[] lData = mBuffer.ToArray();
+        mBuffer.SetLength(0);
         mLastDone = -1;
         byte lId = 1;
         for (int lOffset = 0, n = 0; lOffset < lData.Length; lOffset += n)
@@ -105,17 +105,17 @@ public sealed class TdsClient
     private void Login()
     {
         // LOGIN7: the database name's offset and length sit at 68 and 70.
-        string lDb = Encoding.Unicode.GetString(mIn, BitConverter.ToUInt16(mIn, 68), BitConverter.ToUInt16(mIn, 70) * 2);
+        string lDb = Encoding.Unicode.GetString(mMessage, BitConverter.ToUInt16(mMessage, 68), BitConverter.ToUInt16(mMessage, 70) * 2);
         lDb = lDb.Length == 0 ? "master" : lDb;
         mSession = new Session(mPg, lDb);
         EnvChange(lDb);
         // The collation ENVCHANGE is mandatory: without it string parameters break.
         Token(0xE3);
-        mW.Write(new byte[] { 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
+        mWriter.Write(new byte[] { 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
         Token(0xAD);
-        mW.Write(new byte[] { 28, 0, 1, 0x74, 0, 0, 4 });
+        mWriter.Write(new byte[] { 28, 0, 1, 0x74, 0, 0, 4 });
         BVar("SqlServer");
-        mW.Write(new byte[] { 16, 0, 7, 0xD0 });
+        mWriter.Write(new byte[] { 16, 0, 7, 0xD0 });
         Done(0xFD, 0, 0, 0);
     }
 
@@ -123,7 +123,7 @@ public sealed class TdsClient
     private void Rpc()
     {
         mPos = Int(0);
-        while (mPos < mIn.Length)
+        while (mPos < mMessage.Length)
         {
             int lNameLength = U16();
             bool lExecuteSql = lNameLength == 0xFFFF ? U16() == 10 : Str(lNameLength).ToLowerInvariant().EndsWith("sp_executesql");
@@ -131,16 +131,16 @@ public sealed class TdsClient
             List<object> lValues = new List<object>();
             List<NpgsqlParameter> lParams = new List<NpgsqlParameter>();
             string lError = lExecuteSql ? null : "Only sp_executesql is supported.";
-            while (mPos < mIn.Length && mIn[mPos] < 0xFE)
+            while (mPos < mMessage.Length && mMessage[mPos] < 0xFE)
             {
-                string lName = Str(mIn[mPos++]);
+                string lName = Str(mMessage[mPos++]);
                 mPos++;
                 object lValue = Value(out NpgsqlDbType lType);
                 if (lType == NpgsqlDbType.Unknown && lValue is int lCode)
                 {
                     // The rest can't be parsed.
                     lError = "Parameter type 0x" + lCode.ToString("X2") + " is not supported.";
-                    mPos = mIn.Length;
+                    mPos = mMessage.Length;
                 }
                 if (lValues.Count >= 2) lParams.Add(new NpgsqlParameter(lName, lType) { Value = lValue ?? DBNull.Value });
                 lValues.Add(lValue);
@@ -148,15 +148,15 @@ public sealed class TdsClient
             mPos++;
             if (lError != null || lValues.Count == 0) Fail(0xFF, 50000, lError ?? "No statement.");
             else Answer(mSession.Execute((string)lValues[0], lParams), 0xFF);
-            mW.Flush();
-            Done(0xFE, mBuf.GetBuffer()[mLastDone] & 0x02, 0, 0);
+            mWriter.Flush();
+            Done(0xFE, mBuffer.GetBuffer()[mLastDone] & 0x02, 0, 0);
         }
     }
 
     // One parameter's TYPE_INFO and value (NULL: null); an unsupported type gives its code.
     private object Value(out NpgsqlDbType pType)
     {
-        byte lType = mIn[mPos++];
+        byte lType = mMessage[mPos++];
         pType = NpgsqlDbType.Unknown;
         if (lType is 0xE7 or 0xEF)
         {
@@ -167,22 +167,22 @@ public sealed class TdsClient
             return lBytes == 0xFFFF ? null : Str(lBytes / 2);
         }
         if (lType is not (0x26 or 0x68 or 0x6F or 0x6C or 0x6A or 0x6D)) return (int)lType;
-        int lMaxLength = mIn[mPos++];
-        int lScale = lType is 0x6C or 0x6A ? mIn[mPos + 1] : 0;
+        int lMaxLength = mMessage[mPos++];
+        int lScale = lType is 0x6C or 0x6A ? mMessage[mPos + 1] : 0;
         mPos += lType is 0x6C or 0x6A ? 2 : 0;
-        int n = mIn[mPos++], p = mPos;
+        int n = mMessage[mPos++], p = mPos;
         mPos += n;
         pType = lType switch { 0x26 => (n == 0 ? lMaxLength : n) == 8 ? NpgsqlDbType.Bigint : NpgsqlDbType.Integer, 0x68 => NpgsqlDbType.Boolean, 0x6F => NpgsqlDbType.Timestamp, 0x6D => NpgsqlDbType.Double, _ => NpgsqlDbType.Numeric };
         if (n == 0) return null;
         return lType switch
         {
-            0x26 => n == 8 ? BitConverter.ToInt64(mIn, p) : (object)(n == 4 ? Int(p) : n == 2 ? BitConverter.ToInt16(mIn, p) : mIn[p]),
-            0x68 => mIn[p] != 0,
+            0x26 => n == 8 ? BitConverter.ToInt64(mMessage, p) : (object)(n == 4 ? Int(p) : n == 2 ? BitConverter.ToInt16(mMessage, p) : mMessage[p]),
+            0x68 => mMessage[p] != 0,
             // Days since 1900-01-01, then 1/300 s.
-            0x6F => _Base.AddDays(Int(p)).AddMilliseconds((long)(BitConverter.ToUInt32(mIn, p + 4) / 0.3 + 0.5)),
-            0x6D => n == 4 ? BitConverter.ToSingle(mIn, p) : BitConverter.ToDouble(mIn, p),
+            0x6F => _Base.AddDays(Int(p)).AddMilliseconds((long)(BitConverter.ToUInt32(mMessage, p + 4) / 0.3 + 0.5)),
+            0x6D => n == 4 ? BitConverter.ToSingle(mMessage, p) : BitConverter.ToDouble(mMessage, p),
             // decimal: sign byte (1 = positive), then the magnitude little-endian.
-            _ => new decimal(Int(p + 1), n > 5 ? Int(p + 5) : 0, n > 9 ? Int(p + 9) : 0, mIn[p] == 0, (byte)lScale)
+            _ => new decimal(Int(p + 1), n > 5 ? Int(p + 5) : 0, n > 9 ? Int(p + 9) : 0, mMessage[p] == 0, (byte)lScale)
         };
     }
 
@@ -190,7 +190,7 @@ public sealed class TdsClient
     private string Plp()
     {
         mPos += 8;
-        if (BitConverter.ToInt64(mIn, mPos - 8) == -1) return null;
+        if (BitConverter.ToInt64(mMessage, mPos - 8) == -1) return null;
         StringBuilder lText = new StringBuilder();
         for (int n = Int(mPos); n > 0; n = Int(mPos))
         {
@@ -203,31 +203,31 @@ public sealed class TdsClient
 
     private int Int(int pAt)
     {
-        return BitConverter.ToInt32(mIn, pAt);
+        return BitConverter.ToInt32(mMessage, pAt);
     }
 
     private int U16()
     {
         mPos += 2;
-        return BitConverter.ToUInt16(mIn, mPos - 2);
+        return BitConverter.ToUInt16(mMessage, mPos - 2);
     }
 
     private string Str(int pChars)
     {
         mPos += pChars * 2;
-        return Encoding.Unicode.GetString(mIn, mPos - pChars * 2, pChars * 2);
+        return Encoding.Unicode.GetString(mMessage, mPos - pChars * 2, pChars * 2);
     }
 
     // pDone: 0xFD (DONE) for a batch, 0xFF (DONEINPROC) in an RPC.
     private void Answer(List<Result> pResults, byte pDone)
     {
-        foreach (Result lR in pResults)
+        foreach (Result lResult in pResults)
         {
-            if (lR.Error != null) Fail(pDone, lR.Number, lR.Error);
-            else if (lR.Names != null) Rows(lR);
-            else if (lR.Db != null) EnvChange(lR.Db);
+            if (lResult.Error != null) Fail(pDone, lResult.Number, lResult.Error);
+            else if (lResult.Names != null) Rows(lResult);
+            else if (lResult.Db != null) EnvChange(lResult.Db);
             // ExecuteNonQuery counts a DONE with COUNT whose command is not SELECT.
-            if (lR.Error == null) Done(pDone, lR.Names != null || lR.Cmd != 0 && lR.Count >= 0 ? 0x10 : 0, lR.Names != null ? 0xC1 : lR.Cmd, Math.Max(lR.Count, 0));
+            if (lResult.Error == null) Done(pDone, lResult.Names != null || lResult.Cmd != 0 && lResult.Count >= 0 ? 0x10 : 0, lResult.Names != null ? 0xC1 : lResult.Cmd, Math.Max(lResult.Count, 0));
         }
         if (pResults.Count == 0) Done(pDone, 0, 0, 0);
     }
@@ -238,7 +238,7 @@ public sealed class TdsClient
         int n = pR.Names.Length;
         byte[][] lInfo = new byte[n][];
         Token(0x81);
-        mW.Write((ushort)n);
+        mWriter.Write((ushort)n);
         for (int i = 0; i < n; i++)
         {
             // TYPE_INFO; its 2nd byte is also the length of each value (but strings').
@@ -255,9 +255,9 @@ public sealed class TdsClient
                 _ => new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 }
             };
             if (lInfo[i][0] == 0xE7 && pR.Rows.Exists(r => Text(r[i])?.Length > 4000)) lInfo[i][1] = lInfo[i][2] = 0xFF;
-            mW.Write(0);
-            mW.Write((ushort)1);
-            mW.Write(lInfo[i]);
+            mWriter.Write(0);
+            mWriter.Write((ushort)1);
+            mWriter.Write(lInfo[i]);
             BVar(pR.Names[i]);
         }
         foreach (object[] lRow in pR.Rows)
@@ -271,43 +271,43 @@ public sealed class TdsClient
                 if (v is DBNull)
                 {
                     // NULL: length 0, 0xFFFF for NVARCHAR, all ones for PLP.
-                    mW.Write(lType != 0xE7 ? new byte[1] : lPlp ? BitConverter.GetBytes(-1L) : new byte[] { 0xFF, 0xFF });
+                    mWriter.Write(lType != 0xE7 ? new byte[1] : lPlp ? BitConverter.GetBytes(-1L) : new byte[] { 0xFF, 0xFF });
                     continue;
                 }
-                if (lType != 0xE7) mW.Write(lInfo[i][1]);
+                if (lType != 0xE7) mWriter.Write(lInfo[i][1]);
                 switch (lType)
                 {
                     case 0x26:
-                        mW.Write(BitConverter.GetBytes(Convert.ToInt64(v)), 0, lInfo[i][1]);
+                        mWriter.Write(BitConverter.GetBytes(Convert.ToInt64(v)), 0, lInfo[i][1]);
                         break;
                     case 0x68:
-                        mW.Write((bool)v);
+                        mWriter.Write((bool)v);
                         break;
                     case 0x6D:
-                        mW.Write(Convert.ToDouble(v));
+                        mWriter.Write(Convert.ToDouble(v));
                         break;
                     case 0x6F:
                         // Days since 1900-01-01, then 1/300 s (a full day rolls over).
                         DateTime lDate = (DateTime)v;
                         int lTicks = (int)(lDate.TimeOfDay.TotalMilliseconds * 0.3 + 0.5);
-                        mW.Write((int)(lDate.Date - _Base).TotalDays + lTicks / 25920000);
-                        mW.Write(lTicks % 25920000);
+                        mWriter.Write((int)(lDate.Date - _Base).TotalDays + lTicks / 25920000);
+                        mWriter.Write(lTicks % 25920000);
                         break;
                     case 0x6A:
                         // Sign, then value * 10^scale, 16 bytes little-endian.
                         decimal lDec = (decimal)v;
                         byte[] lMag = new byte[16];
                         BigInteger.Parse(Math.Abs(lDec).ToString("F" + lInfo[i][3], CultureInfo.InvariantCulture).Replace(".", "")).TryWriteBytes(lMag, out _);
-                        mW.Write(lDec >= 0);
-                        mW.Write(lMag);
+                        mWriter.Write(lDec >= 0);
+                        mWriter.Write(lMag);
                         break;
                     default:
                         // PLP: total length, one chunk, terminator 0.
                         byte[] lText = Encoding.Unicode.GetBytes(Text(v));
-                        mW.Write(lPlp ? BitConverter.GetBytes((long)lText.Length) : BitConverter.GetBytes((ushort)lText.Length));
-                        if (lPlp && lText.Length > 0) mW.Write(lText.Length);
-                        mW.Write(lText);
-                        if (lPlp) mW.Write(0);
+                        mWriter.Write(lPlp ? BitConverter.GetBytes((long)lText.Length) : BitConverter.GetBytes((ushort)lText.Length));
+                        if (lPlp && lText.Length > 0) mWriter.Write(lText.Length);
+                        mWriter.Write(lText);
+                        if (lPlp) mWriter.Write(0);
                         break;
                 }
             }
@@ -323,8 +323,8 @@ public sealed class TdsClient
     private void EnvChange(string pDb)
     {
         Token(0xE3);
-        mW.Write((ushort)(3 + 2 * pDb.Length));
-        mW.Write((byte)1);
+        mWriter.Write((ushort)(3 + 2 * pDb.Length));
+        mWriter.Write((byte)1);
         BVar(pDb);
         BVar("");
     }
@@ -332,39 +332,39 @@ public sealed class TdsClient
     private void Fail(byte pDone, int pNumber, string pMessage)
     {
         Token(0xAA);
-        mW.Write((ushort)(32 + 2 * pMessage.Length));
-        mW.Write(pNumber);
-        mW.Write(new byte[] { 1, 16 });
-        mW.Write((ushort)pMessage.Length);
-        mW.Write(Encoding.Unicode.GetBytes(pMessage));
+        mWriter.Write((ushort)(32 + 2 * pMessage.Length));
+        mWriter.Write(pNumber);
+        mWriter.Write(new byte[] { 1, 16 });
+        mWriter.Write((ushort)pMessage.Length);
+        mWriter.Write(Encoding.Unicode.GetBytes(pMessage));
         BVar("SqlServer");
         BVar("");
-        mW.Write(1);
+        mWriter.Write(1);
         Done(pDone, 2, 0, 0);
     }
 
     // Every DONE but the last carries MORE: set when another token follows.
     private void Token(byte pToken)
     {
-        mW.Flush();
-        if (mLastDone >= 0) mBuf.GetBuffer()[mLastDone] |= 0x01;
+        mWriter.Flush();
+        if (mLastDone >= 0) mBuffer.GetBuffer()[mLastDone] |= 0x01;
         mLastDone = -1;
-        mW.Write(pToken);
+        mWriter.Write(pToken);
     }
 
     private void Done(byte pToken, int pStatus, int pCmd, long pCount)
     {
         Token(pToken);
-        mW.Flush();
-        mLastDone = mBuf.Position;
-        mW.Write((ushort)pStatus);
-        mW.Write((ushort)pCmd);
-        mW.Write(pCount);
+        mWriter.Flush();
+        mLastDone = mBuffer.Position;
+        mWriter.Write((ushort)pStatus);
+        mWriter.Write((ushort)pCmd);
+        mWriter.Write(pCount);
     }
 
     private void BVar(string pText)
     {
-        mW.Write((byte)pText.Length);
-        mW.Write(Encoding.Unicode.GetBytes(pText));
+        mWriter.Write((byte)pText.Length);
+        mWriter.Write(Encoding.Unicode.GetBytes(pText));
     }
 }
