@@ -20,6 +20,14 @@ namespace CALLAREL.Data
       strConnectionString = pServerConnectionString;
     }
 
+    /// <summary>
+    /// Doubles ] for use inside a bracketed identifier, e.g. "a]b" becomes "a]]b".
+    /// </summary>
+    protected static string EscapeName(string pName)
+    {
+      return pName == null ? null : pName.Replace("]", "]]");
+    }
+
     /// <summary>Runs the statement and returns its first result as a DataTable.</summary>
     public DataTable ExecuteQuery(string pSql)
     {

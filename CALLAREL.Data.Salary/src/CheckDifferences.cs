@@ -38,14 +38,6 @@ namespace CALLAREL.Data.Salary
     }
 
     /// <summary>
-    /// Doubles ] for use inside a bracketed identifier, e.g. "a]b" becomes "a]]b".
-    /// </summary>
-    private static string EscapeName(string pName)
-    {
-        return pName == null ? null : pName.Replace("]", "]]");
-    }
-
-    /// <summary>
     /// Doubles single quotes for use inside a quoted literal, e.g. "a'b" becomes "a''b".
     /// </summary>
     private static string EscapeLiteral(string pValue)

@@ -23,14 +23,6 @@ namespace CALLAREL.Data.Salary
     }
 
     /// <summary>
-    /// Doubles ] for use inside a bracketed identifier, e.g. "a]b" becomes "a]]b".
-    /// </summary>
-    private static string EscapeName(string pName)
-    {
-      return pName == null ? null : pName.Replace("]", "]]");
-    }
-
-    /// <summary>
     /// Returns the employees that differ (int columns InternalEmployeeNumber, TableNumber), ordered
     /// by number and tag: a changed employee gives two neighbouring rows (B1's tagged 0, then the
     /// payroll one tagged with its EmployeeID), an employee on one side only a lone row.
